@@ -1,0 +1,12 @@
+using System.Xml.Serialization;
+
+
+namespace Base
+{
+	public enum DeviceClass
+	{
+		Desktop,
+		Tablet,
+		Phone
+	}
+}
