@@ -135,7 +135,7 @@ public static class ThreadUtil {
     private static void _WorkerThread() {
         for (;;) {
             _WorkItem item;
-            var debug = __debugmode;
+            bool debug;
             lock (__lock) {
                 while (__work.Count == 0) {
                     ++__idlethreadcount;
@@ -147,6 +147,7 @@ public static class ThreadUtil {
                     }
                 }
                 item = __work.Dequeue();
+                debug = __debugmode;
                 item.State = "Running";
                 item.WaitTimer.Stop();
                 item.RunTimer.Start();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -70,6 +71,88 @@ namespace Base
 		protected virtual Task<IHttpResult> QueryAsyncInternal(HttpMethod method, Params p, CancellationToken canceltoken = default(CancellationToken), IAuthProvider auth = null, int nestedrequestcount = 0)
 		{
 			throw new NotImplementedException();
+		}
+
+		// Steps both backings take: the request's URL (rewritten, with its query string),
+		// its host looked up through the DNS provider, and redirects followed by hand.
+
+		protected static Uri ParseUrl(Params p, out string url)
+		{
+			url = p.Url;
+
+			if (p.RewriteUrl)
+			{
+				foreach (var rewriter in UrlRewriters)
+				{
+					if (rewriter.Rewrite(url, out var new_url))
+					{
+						url = new_url;
+					}
+				}
+			}
+
+			if (p.UrlQueryString != null)
+			{
+				var args = p.UrlQueryString.Where(x => x.Key != null && x.Value != null).ToList();
+				if (args.Count > 0)
+				{
+					if (url.IndexOf("?") >= 0)
+						url += "&";
+					else
+						url += "?";
+					url += String.Join("&", args.Select(x => String.Format("{0}={1}",
+							 Utils.UrlEncode(x.Key), Utils.UrlEncode(x.Value))));
+				}
+			}
+			try
+			{
+				return new Uri(url);
+			}
+			catch (Exception e)
+			{
+				if (p.Trace)
+					Log.WriteError("[easyhttp] error parsing url: {0}\n{1}", url, e);
+				throw;
+			}
+		}
+
+		// If a DNS provider was set and the host is not already a IP address, use it to query the IP,
+		// set it as the host header and replace the Authority of the Uri to the IP.
+		protected static async Task<(Uri uri, string overrideHost)> ResolveHostAsync(Uri uri, CancellationToken token)
+		{
+			string overrideHost = null;
+			if (DnsProvider != null && !IPAddress.TryParse(uri.Host, out var ip))
+			{
+				var dns_result = await DnsProvider.Query(uri.Host, token);
+				if (dns_result.IsSuccess)
+				{
+					overrideHost = uri.Authority;
+					UriBuilder updated_uri = new UriBuilder(uri);
+					updated_uri.Host = dns_result.Address.ToString();
+					uri = updated_uri.Uri;
+				}
+			}
+			return (uri, overrideHost);
+		}
+
+		protected async Task<IHttpResult> FollowRedirectAsync(long request_id, HttpMethod method, Params p, IHttpResult result, CancellationToken token, IAuthProvider auth, int nestedrequestcount)
+		{
+			int[] REDIRECT_STATUS_CODES = { (int)System.Net.HttpStatusCode.TemporaryRedirect,
+											(int)System.Net.HttpStatusCode.PermanentRedirect,
+											(int)System.Net.HttpStatusCode.Moved,
+											(int)System.Net.HttpStatusCode.Redirect};
+
+			if (DisableAutoRedirect && Array.IndexOf(REDIRECT_STATUS_CODES, result.StatusCode) >= 0 && result.Headers["Location"] != null && nestedrequestcount <= _NestedRequestLimit)
+			{
+				var nested_params = p.ShallowCopy();
+
+				nested_params.Url = result.Headers["Location"];
+				nestedrequestcount++;
+				if (p.Trace)
+					Log.WriteDebug($"[easyhttp] [{request_id}] redirect detected, status code: {result.StatusCode}, redirect url: {nested_params.Url}, depth: {nestedrequestcount}");
+				result = await QueryAsyncInternal(method, nested_params, token, auth, nestedrequestcount);
+			}
+			return result;
 		}
 
 

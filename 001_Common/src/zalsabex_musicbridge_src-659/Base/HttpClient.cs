@@ -327,58 +327,10 @@ namespace Base
 					timeout_cts = CancellationTokenSource.CreateLinkedTokenSource(canceltoken);
 					timeout_cts.CancelAfter(effective_timeout);
 
-					url = p.Url;
+					Uri uri = ParseUrl(p, out url);
 
-					if (p.RewriteUrl)
-					{
-						foreach (var rewriter in UrlRewriters)
-						{
-							if (rewriter.Rewrite(url, out var new_url))
-							{
-								url = new_url;
-							}
-						}
-					}
-
-					if (p.UrlQueryString != null)
-					{
-						var args = p.UrlQueryString.Where(x => x.Key != null && x.Value != null).ToList();
-						if (args.Count > 0)
-						{
-							if (url.IndexOf("?") >= 0)
-								url += "&";
-							else
-								url += "?";
-							url += String.Join("&", args.Select(x => String.Format("{0}={1}",
-									 Utils.UrlEncode(x.Key), Utils.UrlEncode(x.Value))));
-						}
-					}
-					Uri uri;
-					try
-					{
-						uri = new Uri(url);
-					}
-					catch (Exception e)
-					{
-						if (p.Trace)
-							Log.WriteError("[easyhttp] error parsing url: {0}\n{1}", url, e);
-						throw;
-					}
-
-					// If a DNS provider was set and the host is not already a IP address, use it to query the IP,
-					// set it as the host header and replace the Authority of the Uri to the IP.
-					string overrideHost = null;
-					if (DnsProvider != null && !IPAddress.TryParse(uri.Host, out var ip))
-					{
-						var dns_result = await DnsProvider.Query(uri.Host, timeout_cts.Token);
-						if (dns_result.IsSuccess)
-						{
-							overrideHost = uri.Authority;
-							UriBuilder updated_uri = new UriBuilder(uri);
-							updated_uri.Host = dns_result.Address.ToString();
-							uri = updated_uri.Uri;
-						}
-					}
+					var (resolved_uri, overrideHost) = await ResolveHostAsync(uri, timeout_cts.Token);
+					uri = resolved_uri;
 
 					client = GetHttpClient(p.AllowGzipCompression, !p.DisableProxy, p.CookieJar, out dispose_required);
 
@@ -425,7 +377,7 @@ namespace Base
 							}
                             else
                             {
-								req.Headers.ConnectionClose = false;
+								req.Headers.ConnectionClose = true;
 							}
 
 							if (p.CachePolicy != null)
@@ -502,21 +454,7 @@ namespace Base
 									GetReadableByteSize(req?.Content?.Headers?.ContentLength));
 							}
 
-							int[] REDIRECT_STATUS_CODES = { (int)System.Net.HttpStatusCode.TemporaryRedirect,
-															(int)System.Net.HttpStatusCode.PermanentRedirect,
-															(int)System.Net.HttpStatusCode.Moved,
-															(int)System.Net.HttpStatusCode.Redirect};
-
-							if (DisableAutoRedirect && Array.IndexOf(REDIRECT_STATUS_CODES, result.StatusCode) >= 0 && result.Headers["Location"] != null && nestedrequestcount <= _NestedRequestLimit)
-							{
-								var nested_params = p.ShallowCopy();
-
-								nested_params.Url = result.Headers["Location"];
-								nestedrequestcount++;
-								if (p.Trace)
-									Log.WriteDebug($"[easyhttp] [{request_id}] redirect detected, status code: {result.StatusCode}, redirect url: {nested_params.Url}, depth: {nestedrequestcount}");
-								result = await QueryAsyncInternal(method, nested_params, timeout_cts.Token, auth, nestedrequestcount);
-							}									
+							result = await FollowRedirectAsync(request_id, method, p, result, timeout_cts.Token, auth, nestedrequestcount);
 							return result;
 						}
 					}
