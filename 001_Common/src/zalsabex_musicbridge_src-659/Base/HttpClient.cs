@@ -115,7 +115,7 @@ namespace Base
 			public MultiPartContent(string contenttype = null) : base()
 			{
 				_boundary = Guid.NewGuid().ToString("N");
-				Headers["Content-Type"] = String.Format("{0}; boundary=\"{1}\"\r\n",
+				Headers["Content-Type"] = String.Format("{0}; boundary=\"{1}\"",
 					 contenttype ?? "multipart/mixed", _boundary);
 			}
 
@@ -464,7 +464,7 @@ namespace Base
 				//So we need our own timeout handling to get a consistent timeout result
 				catch (OperationCanceledException e)
 				{
-					if (timeout_cts.IsCancellationRequested)
+					if (timeout_cts.IsCancellationRequested && !canceltoken.IsCancellationRequested)
 					{
 						if (p.Trace)
 						{
