@@ -73,8 +73,22 @@ namespace Base
 			throw new NotImplementedException();
 		}
 
-		// Steps both backings take: the request's URL (rewritten, with its query string),
+		// Steps both backings take: the request's id and timeout, its URL (rewritten, with its query string),
 		// its host looked up through the DNS provider, and redirects followed by hand.
+
+		protected static long BeginRequest(HttpMethod method, Params p, out TimeSpan effective_timeout)
+		{
+			var request_id = System.Threading.Interlocked.Increment(ref _request_id);
+			if (DebugLoggingEnabled)
+				Log.WriteDebug($"[easyhttp] [{request_id}] beginning {method.ToString()} request to {p.Url}");
+
+			TimeSpan default_timeout = (method == HttpMethod.Post || method == HttpMethod.Put)
+				? TimeSpan.FromSeconds(600)
+				: TimeSpan.FromSeconds(120);
+
+			effective_timeout = p.TimeOut ?? default_timeout;
+			return request_id;
+		}
 
 		protected static Uri ParseUrl(Params p, out string url)
 		{

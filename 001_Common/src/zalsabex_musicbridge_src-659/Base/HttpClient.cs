@@ -304,15 +304,7 @@ namespace Base
 			protected override async Task<IHttpResult> QueryAsyncInternal(HttpMethod method, Params p, CancellationToken canceltoken = default(CancellationToken), IAuthProvider auth = null, int nestedrequestcount = 0)
 			{
 
-				var request_id = System.Threading.Interlocked.Increment(ref _request_id);
-				if (DebugLoggingEnabled)
-					Log.WriteDebug($"[easyhttp] [{request_id}] beginning {method.ToString()} request to {p.Url}");
-
-				TimeSpan default_timeout = (method == HttpMethod.Post || method == HttpMethod.Put)
-					? TimeSpan.FromSeconds(600)
-					: TimeSpan.FromSeconds(120);
-
-				var effective_timeout = p.TimeOut ?? default_timeout;
+				var request_id = BeginRequest(method, p, out var effective_timeout);
 
 				CancellationTokenSource timeout_cts = null;
 				bool dispose_required = false;

@@ -34,20 +34,13 @@ namespace Base
 
 			protected override async Task<IHttpResult> QueryAsyncInternal(HttpMethod method, Params p, CancellationToken canceltoken = default(CancellationToken), IAuthProvider auth = null, int nestedrequestcount = 0)
 			{
-				var request_id = System.Threading.Interlocked.Increment(ref _request_id);
-				if (DebugLoggingEnabled)
-					Log.WriteDebug($"[easyhttp] [{request_id}] beginning {method.ToString()} request to {p.Url}");
-
-				TimeSpan default_timeout = (method == HttpMethod.Post || method == HttpMethod.Put)
-					? TimeSpan.FromSeconds(600)
-					: TimeSpan.FromSeconds(120);
-
+				var request_id = BeginRequest(method, p, out var effective_timeout);
 				string url = "<<Unassigned>>";
 				var timer = System.Diagnostics.Stopwatch.StartNew();
 
 				using (var timeout_cts = CancellationTokenSource.CreateLinkedTokenSource(canceltoken))
 				{
-					timeout_cts.CancelAfter(p.TimeOut ?? default_timeout);
+					timeout_cts.CancelAfter(effective_timeout);
 					try
 					{
 						Uri uri = ParseUrl(p, out url);
