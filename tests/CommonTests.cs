@@ -39,7 +39,7 @@ public class CommonTests
 		try {
 			ThreadUtil.QueueUserWorkItem(o => { args.Add(o); done.Signal(); }, (object)"arg", "named");
 			ThreadUtil.QueueUserWorkItem(o => { release.Wait(); done.Signal(); }, "blocked-item");
-			ThreadUtil.QueueUserWorkItemLongRunning(o => { args.Add(o); done.Signal(); }, (object)"long");
+			ThreadUtil.QueueUserWorkItemLongRunning(o => { args.Add(o); args.Add(Thread.CurrentThread.Name); done.Signal(); }, (object)"long", "slow-one");
 			Thread.Sleep(200);
 			ThreadUtil.DumpDebugStats();
 			TestLog.WaitFor("Name: blocked-item");
@@ -50,8 +50,15 @@ public class CommonTests
 			ThreadUtil.DebugMode = false;
 		}
 		Assert.True(done.Wait(5000));
-		Assert.Equal(new object[] { "arg", "long" }, args.OrderBy(x => x));
+		Assert.Equal(new object[] { "arg", "long", "LongWorker 'slow-one':" }, args.OrderBy(x => x));
 		TestLog.WaitFor("Threadpool debugging is disabled");
+
+		// items queued at once while workers are idle each get a thread: all 20 run together
+		var together = new CountdownEvent(20);
+		var met = new ConcurrentBag<bool>();
+		for (int i = 0; i < 20; i++) ThreadUtil.QueueUserWorkItem(o => { together.Signal(); met.Add(together.Wait(3000)); });
+		while (met.Count < 20) Thread.Sleep(10);
+		Assert.DoesNotContain(false, met);
 	}
 
 	[Fact]
@@ -71,6 +78,12 @@ public class CommonTests
 			Assert.Matches(@"pt-outer +\d+ms$", trace);
 			TestLog.WaitFor("--[ stat timers ]", 20);
 			Assert.Matches(@"DEBUG pt-outer {33}\d+ms", TestLog.WaitFor("DEBUG pt-outer "));
+			// an unmatched End, or a Restart, on a thread with no trace yet
+			Exception thrown = null;
+			var fresh = new Thread(() => { try { PT.End(); PT.Restart("pt-fresh"); PT.End(); } catch (Exception e) { thrown = e; } });
+			fresh.Start();
+			fresh.Join();
+			Assert.Null(thrown);
 		} finally {
 			PT.Enabled = ST.Enabled = false;
 		}
@@ -108,10 +121,11 @@ public class CommonTests
 	}
 
 	// a stream that can't seek, as a network stream
-	class UnseekableStream : MemoryStream
+	internal class UnseekableStream : MemoryStream
 	{
 		public UnseekableStream(byte[] b) : base(b) { }
 		public override bool CanSeek => false;
+		public override long Position { get => base.Position; set => throw new NotSupportedException(); }
 	}
 
 	[Fact]
@@ -164,20 +178,27 @@ public class CommonTests
 	[Fact]
 	public void L9_ParallelWorkScheduler_RunsAtMostN_SyncContextSendWaits()
 	{
-		var scheduler = new ParallelWorkScheduler(2);
+		// three rounds of three jobs: each job waits for its round to be running together
+		var scheduler = new ParallelWorkScheduler(3);
 		int running = 0, most = 0;
-		var done = new CountdownEvent(8);
-		for (int i = 0; i < 8; i++) {
+		var done = new CountdownEvent(9);
+		var rounds = new[] { new CountdownEvent(3), new CountdownEvent(3), new CountdownEvent(3) };
+		var met = new ConcurrentBag<bool>();
+		for (int i = 0; i < 9; i++) {
+			var round = rounds[i / 3];
 			scheduler.Enqueue(() => {
 				int now = Interlocked.Increment(ref running);
 				lock (done) most = Math.Max(most, now);
+				round.Signal();
+				met.Add(round.Wait(3000));
 				Thread.Sleep(50);
 				Interlocked.Decrement(ref running);
 				done.Signal();
 			});
 		}
-		Assert.True(done.Wait(5000));
-		Assert.Equal(2, most);
+		Assert.True(done.Wait(15000));
+		Assert.Equal(3, most);
+		Assert.DoesNotContain(false, met);
 
 		var context = new CustomSynchronizationContext((cb, state) => new Thread(() => { Thread.Sleep(100); cb(state); }).Start());
 		var ran = new ManualResetEventSlim();
@@ -258,7 +279,7 @@ public class CommonTests
 		sleeper.Start();
 		Assert.Throws<InvalidOperationException>(() => sleeper.StandardOutput);
 		sleeper.Kill();
-		while (!sleeper.HasExited) Thread.Sleep(10);
+		sleeper.WaitForExit();
 		Assert.Equal(137, sleeper.ExitCode);
 
 		using var missing = new ChildProcess();
@@ -267,6 +288,9 @@ public class CommonTests
 		Assert.Throws<ArgumentException>(() => new ChildProcess().Start());
 		Assert.Throws<ArgumentException>(() => missing.StartInfo.UseShellExecute = true);
 		sleeper.Dispose();
+		Assert.Throws<ObjectDisposedException>(() => sleeper.HasExited);
+		Assert.Throws<ObjectDisposedException>(() => sleeper.WaitForExit());
+		Assert.Throws<ObjectDisposedException>(() => sleeper.Kill());
 	}
 
 	[Fact]

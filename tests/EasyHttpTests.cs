@@ -136,8 +136,9 @@ public class EasyHttpTests : IDisposable
 		var bytes = await Post(EasyHttp.ContentFromBytes(Encoding.ASCII.GetBytes("xxpartyy"), 2, 4, "text/plain"));
 		Assert.Equal("part", bytes["body"]);
 		Assert.Equal("4", Headers(bytes)["content-length"]);
+		Assert.Equal("tail", (await Post(EasyHttp.ContentFromBytes(Encoding.ASCII.GetBytes("xxtail"), 2)))["body"]);
 
-		var stream = await Post(EasyHttp.ContentFromStream(new MemoryStream(Encoding.ASCII.GetBytes("streamed")), "text/plain"));
+		var stream = await Post(EasyHttp.ContentFromStream(new CommonTests.UnseekableStream(Encoding.ASCII.GetBytes("streamed")), "text/plain"));
 		Assert.Equal("streamed", stream["body"]);
 
 		var multipart = new EasyHttp.MultiPartFormContent();
@@ -246,11 +247,14 @@ public class EasyHttpTests : IDisposable
 				Assert.Equal("POST len3 text/plain", Headers(echo)["x-signed"]);
 			}
 			var port = new Uri(_url).Port;
-			using (var resolved = await Query(api, HttpMethod.Get, new EasyHttp.Params { Url = $"http://localhost:{port}/redirect", RewriteUrl = false })) {
+			// a stream handed in part-way is sent from there, to the redirect too
+			var partial = new MemoryStream(Encoding.ASCII.GetBytes("skipsent")) { Position = 4 };
+			using (var resolved = await Query(api, HttpMethod.Post, new EasyHttp.Params { Url = $"http://localhost:{port}/redirect", RewriteUrl = false, Content = EasyHttp.ContentFromStream(partial) })) {
 				var echo = await resolved.GetJDictionaryAsync();
 				Assert.Equal(new[] { "localhost", "localhost" }, dns.Asked);
 				Assert.Equal($"localhost:{port}", Headers(echo)["host"]);
 				Assert.Equal("/echo?from=redirect", echo["path"]);
+				Assert.Equal("sent", echo["body"]);
 			}
 		} finally {
 			EasyHttp.UrlRewriters.Remove(rewriter);

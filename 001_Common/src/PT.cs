@@ -43,7 +43,7 @@ public static class PT {
     }
 
     private static void _End() {
-        if (__timers.Count > 0) {
+        if (__timers != null && __timers.Count > 0) {
             var t = __timers.Pop();
             t.Stopwatch.Stop();
             __sb.AppendLine(__threadid + new string(' ', 4 * __timers.Count) + "PT END   " + t.Name + new string(' ', 80 - t.Name.Length - 4 * __timers.Count) + " " + t.Stopwatch.ElapsedMilliseconds.ToString() + "ms");

@@ -170,7 +170,7 @@ public static class ThreadUtil {
 
     public static void QueueUserWorkItem(WaitCallback cb, object o, string name = null, string stacktrace = null) {
         lock (__lock) {
-            if (__idlethreadcount == 0) {
+            if (__idlethreadcount <= __work.Count) {
                 if (__threadcount < MaxThreads) {
                     ++__threadcount;
                     var thread = new Thread(_WorkerThread) { IsBackground = true, Name = "Worker (" + __threadcount.ToString() +")" };
@@ -201,7 +201,7 @@ public static class ThreadUtil {
     }
 
     public static void QueueUserWorkItemLongRunning(WaitCallback cb, object o, string name = null, string stacktrace = null) {
-        var n = name == null ? "" : " 'name':";
+        var n = name == null ? "" : " '" + name + "':";
         var thread = new Thread((x) => { cb(x); }) { IsBackground = true, Name = "LongWorker" + n };
         thread.Start(o);
     }

@@ -47,7 +47,7 @@ namespace Base {
           } finally {
             lock (_lock) {
               _inprogress--;
-              _Locked_Spin(true);
+              _Locked_Spin();
             }
           }
         });

@@ -335,6 +335,7 @@ namespace Base
 				if (_state == ChildProcessState.Disposed)
 					return;
 				this.DisposeImp ();
+				_state = ChildProcessState.Disposed;
 			}
 		}
 
@@ -444,6 +445,7 @@ namespace Base
 		{
 			try {
 				_p.Kill ();
+				_p.WaitForExit ();
 			}
 			catch {
 			}
@@ -454,6 +456,7 @@ namespace Base
 		{
 			try {
 				_p.Kill ();
+				_p.WaitForExit ();
 			}
 			catch {
 			}

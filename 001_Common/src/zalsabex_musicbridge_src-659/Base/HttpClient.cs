@@ -193,6 +193,7 @@ namespace Base
 		class StreamContent : Content
 		{
 			Stream _stream;
+			long _start;
 			protected StreamContent()
 				: base()
 			{
@@ -205,13 +206,15 @@ namespace Base
 				if (stream.CanSeek)
 				{
 					ContentLength = stream.Length - stream.Position;
+					_start = stream.Position;
 				}
 			}
 
 			public override async Task CopyToStreamAsync(Stream dest)
 			{
 				await _stream.CopyToAsync(dest);
-				_stream.Position = 0; //without this, redirects will break
+				if (_stream.CanSeek)
+					_stream.Position = _start; //without this, redirects will break
 			}
 		}
 
