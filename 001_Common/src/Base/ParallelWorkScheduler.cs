@@ -21,7 +21,7 @@ namespace Base {
       }
     }
     #region Private Members
-    void _Locked_Spin(bool sync = false) {
+    void _Locked_Spin() {
       if (_inprogress == _nthreads) {
         return;
       }
@@ -31,27 +31,16 @@ namespace Base {
       Action ac = _q.Dequeue();
 
       _inprogress++;
-      if (sync) {
+      ThreadUtil.QueueUserWorkItem(a => {
         try {
           ac.Invoke();
         } finally {
           lock (_lock) {
             _inprogress--;
-            _Locked_Spin(true);
+            _Locked_Spin();
           }
         }
-      } else {
-        ThreadUtil.QueueUserWorkItem(a => {
-          try {
-            ac.Invoke();
-          } finally {
-            lock (_lock) {
-              _inprogress--;
-              _Locked_Spin();
-            }
-          }
-        });
-      }
+      });
     }
     #endregion
   }
