@@ -118,6 +118,26 @@ public class CommonTests
 		Assert.Equal(bytes, ByteBuffer.FromStream(new UnseekableStream(bytes)).ToArray());
 		Assert.Equal(bytes, (await ByteBuffer.FromStreamAsync(new UnseekableStream(bytes), default)).ToArray());
 		Assert.Equal(bytes, new StreamReader(ByteBuffer.Get(bytes).ToStream()).ReadToEnd().Select(c => (byte)c));
+		// a seekable stream part-way through gives what is left
+		var positioned = new MemoryStream(bytes) { Position = 4 };
+		Assert.Equal(bytes.Skip(4), ByteBuffer.FromStream(positioned).ToArray());
+		positioned.Position = 4;
+		Assert.Equal(bytes.Skip(4), (await ByteBuffer.FromStreamAsync(positioned, default)).ToArray());
+		// the stream of a pooled buffer that was dropped keeps its data when the pool hands out buffers again
+		var pooled = Enumerable.Range(0, 200000).Select(i => (byte)i).ToArray();
+		var kept = StreamOfDroppedBuffer(pooled);
+		GC.Collect();
+		GC.WaitForPendingFinalizers();
+		Array.Fill(ByteBuffer.Get(200000).Data, (byte)0xff);
+		Assert.Equal(pooled, ByteBuffer.FromStream(kept).ToArray());
+	}
+
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	static Stream StreamOfDroppedBuffer(byte[] bytes)
+	{
+		var buffer = ByteBuffer.Get(bytes.Length);
+		Buffer.BlockCopy(bytes, 0, buffer.Data, 0, bytes.Length);
+		return buffer.ToStream();
 	}
 
 	// a stream that can't seek, as a network stream
@@ -158,6 +178,7 @@ public class CommonTests
 		var path = Path.GetTempFileName();
 		File.WriteAllText(path, csv);
 		Assert.Equal(expected, CSVParser.Parse(path));
+		Assert.Equal(new[] { new[] { "a", "b" }, new[] { "c", "d" } }, CSVParser.Parse(new StringReader("a,\"b\"\r\nc,d\r\n")));
 	}
 
 	[Fact]
@@ -208,6 +229,12 @@ public class CommonTests
 		context.Post(s => ran.Set(), null);
 		Assert.False(ran.IsSet);
 		Assert.True(ran.Wait(5000));
+
+		// a callback that throws: Send returns, and throws it
+		var pooled = new CustomSynchronizationContext((cb, state) => Task.Run(() => cb(state)));
+		var failing = Task.Run(() => pooled.Send(s => throw new InvalidOperationException("in callback"), null));
+		var thrown = Assert.Throws<AggregateException>(() => failing.Wait(5000));
+		Assert.Equal("in callback", thrown.InnerException.Message);
 	}
 
 	[Fact]
@@ -301,6 +328,8 @@ public class CommonTests
 		Assert.Equal("c", LongPath.GetFileNameWithoutExtension("a/b/c.txt"));
 		Assert.Equal(".txt", LongPath.GetExtension("c.txt"));
 		Assert.Equal("", LongPath.GetExtension("c."));
+		Assert.Equal("", LongPath.GetExtension("a.d/c"));
+		Assert.Equal("", LongPath.GetDirectoryName("c.txt"));
 		Assert.True(LongPath.IsValid("a/b.txt"));
 		Assert.False(LongPath.IsValid("a/b\0.txt"));
 

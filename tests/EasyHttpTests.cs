@@ -42,6 +42,10 @@ public class EasyHttpTests : IDisposable
 			resp.StatusCode = 302;
 			resp.RedirectLocation = $"http://{req.UserHostName}/echo?from=redirect";
 		}
+		if (req.Url.AbsolutePath == "/relative") {
+			resp.StatusCode = 302;
+			resp.RedirectLocation = "echo?from=relative";
+		}
 		if (req.Url.AbsolutePath == "/missing") resp.StatusCode = 404;
 		var echo = new Dictionary<string, object> {
 			["method"] = req.HttpMethod,
@@ -147,8 +151,8 @@ public class EasyHttpTests : IDisposable
 		var parts = await Post(multipart);
 		Assert.StartsWith("multipart/form-data; boundary=", (string)Headers(parts)["content-type"]);
 		var body = (string)parts["body"];
-		Assert.Contains("\r\nContent-Type: text/plain\r\nContent-Length: 5\r\nContent-Disposition: form-data; name=one\r\n\r\nfirst\r\n--", body);
-		Assert.Contains("\r\nContent-Disposition: form-data; name=two; filename=\"two.txt\"\r\n\r\nsecond\r\n--", body);
+		Assert.Contains("\r\nContent-Type: text/plain\r\nContent-Length: 5\r\nContent-Disposition: form-data; name=\"one\"\r\n\r\nfirst\r\n--", body);
+		Assert.Contains("\r\nContent-Disposition: form-data; name=\"two\"; filename=\"two.txt\"\r\n\r\nsecond\r\n--", body);
 		Assert.EndsWith("--\r\n", body);
 	}
 
@@ -160,6 +164,7 @@ public class EasyHttpTests : IDisposable
 		var p = new EasyHttp.Params { Url = _url + "missing" };
 		using (var missing = await Query(api, HttpMethod.Get, p)) {
 			Assert.Equal(404, missing.StatusCode);
+			Assert.True(string.IsNullOrEmpty(missing.ContentType));
 			Assert.Contains("\"path\":\"/missing\"", await missing.GetStringAsync());
 		}
 		using (var buffer = await Query(api, HttpMethod.Get, p)) {
@@ -180,6 +185,8 @@ public class EasyHttpTests : IDisposable
 	{
 		using (var slow = await Query(api, HttpMethod.Get, new EasyHttp.Params { Url = _url + "slow", TimeOut = TimeSpan.FromMilliseconds(300) })) {
 			Assert.Equal(998, slow.StatusCode);
+			Assert.Equal(0, slow.ContentLength);
+			Assert.Null(slow.ContentType);
 			Assert.Equal("Request canceled due to timeout", await slow.GetStringAsync());
 		}
 
@@ -256,6 +263,8 @@ public class EasyHttpTests : IDisposable
 				Assert.Equal("/echo?from=redirect", echo["path"]);
 				Assert.Equal("sent", echo["body"]);
 			}
+			using (var relative = await Query(api, HttpMethod.Get, new EasyHttp.Params { Url = _url + "relative" }))
+				Assert.Equal("/echo?from=relative", (await relative.GetJDictionaryAsync())["path"]);
 		} finally {
 			EasyHttp.UrlRewriters.Remove(rewriter);
 			EasyHttp.DnsProvider = null;

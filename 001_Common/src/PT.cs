@@ -38,7 +38,7 @@ public static class PT {
         }
         var sw = new Stopwatch();
         sw.Start();
-        __sb.AppendLine(__threadid + new string(' ', 4 * __timers.Count) + "PT START " + name + new string(' ', 80 - name.Length));
+        __sb.AppendLine(__threadid + new string(' ', 4 * __timers.Count) + "PT START " + name + new string(' ', Math.Max(0, 80 - name.Length)));
         __timers.Push(new _Timer(){ Name = name, Stopwatch = sw });
     }
 
@@ -46,7 +46,7 @@ public static class PT {
         if (__timers != null && __timers.Count > 0) {
             var t = __timers.Pop();
             t.Stopwatch.Stop();
-            __sb.AppendLine(__threadid + new string(' ', 4 * __timers.Count) + "PT END   " + t.Name + new string(' ', 80 - t.Name.Length - 4 * __timers.Count) + " " + t.Stopwatch.ElapsedMilliseconds.ToString() + "ms");
+            __sb.AppendLine(__threadid + new string(' ', 4 * __timers.Count) + "PT END   " + t.Name + new string(' ', Math.Max(0, 80 - t.Name.Length - 4 * __timers.Count)) + " " + t.Stopwatch.ElapsedMilliseconds.ToString() + "ms");
             if (__timers.Count == 0) {
                 if (t.Stopwatch.ElapsedMilliseconds > DisplayThreshold) {
                     Log.WriteDebug(__sb.ToString());

@@ -19,6 +19,7 @@ public static class ST {
         }
         set {
             _enabled = value;
+            _timer?.Dispose();
             if (_enabled) {
                 _timer = new Timer((foo) => {
                     var header = true;

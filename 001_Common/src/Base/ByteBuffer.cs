@@ -155,7 +155,7 @@ namespace Base {
     }
 
     public Stream ToStream() {
-      return new MemoryStream(Data, 0, Length);
+      return new ByteBufferStream(this);
     }
     public static ByteBuffer FromStream(Stream stream) {
       int cursor;
@@ -174,6 +174,7 @@ namespace Base {
           left -= got;
           cursor += got;
         }
+        buf.Length = cursor;
         return buf;
       }
 
@@ -210,6 +211,7 @@ namespace Base {
           left -= got;
           cursor += got;
         }
+        buf.Length = cursor;
         return buf;
       }
       var tmpbuf = ByteBuffer.Get(32 * 1024);

@@ -83,8 +83,8 @@ namespace Base {
                   var term = termTranslationsListKvp.Key as string;
                   var translationsList = termTranslationsListKvp.Value as JList;
                   if (term != null && translationsList != null) {
-                    foreach (JDictionary translationDict in translationsList) {
-                      if (translationDict.TryGetValue("language", out var lng) &&
+                    foreach (var translationObj in translationsList) {
+                      if (translationObj is JDictionary translationDict && translationDict.TryGetValue("language", out var lng) &&
                         translationDict.TryGetValue("text", out var translation) &&
                         String.Equals(language, lng as string)) {
                         if (translation is string sTranslation) {
@@ -104,7 +104,7 @@ namespace Base {
           }
         }
       } catch (Exception ex) {
-        Log.WriteWarning("Exception trying to load metadata localization file localized_dict.json: " + ex.StackTrace);
+        Log.WriteWarning("Exception trying to load metadata localization file localized_dict.json: " + ex);
       }
 
       return null;

@@ -1,6 +1,7 @@
 using System.Threading;
 using System;
 using System.Collections.Generic;
+using System.Runtime.ExceptionServices;
 
 namespace Base {
   public class ParallelWorkScheduler {
@@ -52,12 +53,21 @@ namespace Base {
       _sendPostAction = sendPostAction;
     }
     public override void Send(SendOrPostCallback d, object state) {
-      var evh = new EventWaitHandle(false, EventResetMode.AutoReset);
+      using var evh = new EventWaitHandle(false, EventResetMode.AutoReset);
+      Exception error = null;
       _sendPostAction.Invoke(o => {
-        d(o);
-        evh.Set();
+        try {
+          d(o);
+        } catch (Exception e) {
+          error = e;
+        } finally {
+          evh.Set();
+        }
         }, state);
       evh.WaitOne();
+      if (error != null) {
+        ExceptionDispatchInfo.Capture(error).Throw();
+      }
     }
     public override void Post(SendOrPostCallback d, object state) {
       _sendPostAction.Invoke(d, state);

@@ -234,7 +234,6 @@ namespace Base
 					throw new ArgumentException ("ChildProcess.StartInfo.FileName must be set");
 				}
 				this._CheckState (ChildProcessState.Init);
-				_state = ChildProcessState.Running;
 				_startinfo.Lock ();
 
 				string resolvedpath = this.ResolveImp(StartInfo.FileName);
@@ -242,6 +241,7 @@ namespace Base
 					throw new ArgumentException ("Executable '" + StartInfo.FileName + "' doesn't exist");
 				}
 				this.StartImp (resolvedpath);
+				_state = ChildProcessState.Running;
 			}
 		}
 
@@ -377,7 +377,7 @@ namespace Base
 			List<string> dirs = new List<string> ();
 			String PATH = Environment.GetEnvironmentVariable ("PATH");
 			if (PATH != null) {
-				foreach (string p in PATH.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries)) {
+				foreach (string p in PATH.Split(new char[] { Path.PathSeparator }, StringSplitOptions.RemoveEmptyEntries)) {
 					dirs.Add (p);
 				}
 			}

@@ -57,7 +57,7 @@ namespace Base.IO
 			if (index >= 0)
 				return fn.Substring (0, index);
 
-			return fn;
+			return string.Empty;
 		}
 
 		public static string GetFileNameWithoutExtension (string fn)
@@ -75,6 +75,7 @@ namespace Base.IO
 		{
 			if (fn == null)
 				return null;
+			fn = GetFileName (fn);
 			int index = fn.LastIndexOf ('.');
 			if (index >= 0 && index < fn.Length - 1)
 				return fn.Substring (index);

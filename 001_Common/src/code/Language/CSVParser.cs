@@ -37,7 +37,9 @@ namespace Base {
 			StringBuilder currentField = new StringBuilder();
 			int lineNum = 1, charNum = 1;
 
-			while ((currentData = sr.Read()) > 0) {
+			while ((currentData = sr.Read()) >= 0) {
+				if (currentData == '\r' && state != State.ReadQuoted && state != State.ReadEscaped && sr.Peek () == '\n')
+					continue;
 				if (currentData == '\n') {
 					lineNum++;
 					charNum = 1;

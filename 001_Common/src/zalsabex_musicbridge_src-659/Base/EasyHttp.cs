@@ -160,7 +160,8 @@ namespace Base
 			{
 				var nested_params = p.ShallowCopy();
 
-				nested_params.Url = result.Headers["Location"];
+				nested_params.Url = new Uri(new Uri(p.Url), result.Headers["Location"]).ToString();
+				nested_params.UrlQueryString = null;
 				nestedrequestcount++;
 				if (p.Trace)
 					Log.WriteDebug($"[easyhttp] [{request_id}] redirect detected, status code: {result.StatusCode}, redirect url: {nested_params.Url}, depth: {nestedrequestcount}");

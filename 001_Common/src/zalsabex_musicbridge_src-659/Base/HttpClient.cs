@@ -180,12 +180,12 @@ namespace Base
 				if (filename == null)
 				{
 					content.Headers["Content-Disposition"] =
-						String.Format("form-data; name={0}", name);
+						String.Format("form-data; name=\"{0}\"", name);
 				}
 				else
 				{
 					content.Headers["Content-Disposition"] =
-						String.Format("form-data; name={0}; filename=\"{1}\"", name, filename);
+						String.Format("form-data; name=\"{0}\"; filename=\"{1}\"", name, filename);
 				}
 				Add(content);
 			}
@@ -637,12 +637,12 @@ namespace Base
 				Stream _stream;
 				System.Net.WebHeaderCollection _headers;
 				public int StatusCode { get; private set; }
-				public Uri ResponseUri { get { return _resp.RequestMessage.RequestUri; } }
+				public Uri ResponseUri { get { return _resp?.RequestMessage.RequestUri; } }
 				public System.Net.WebHeaderCollection Headers { get { return _headers; } }
-				public long ContentLength { get { return _resp.Content.Headers.ContentLength.GetValueOrDefault(0);
+				public long ContentLength { get { return (_resp?.Content.Headers.ContentLength).GetValueOrDefault(0);
 					}
 				}
-				public string ContentType { get { return _resp.Content.Headers.ContentType.ToString(); } }
+				public string ContentType { get { return _resp?.Content.Headers.ContentType?.ToString(); } }
 				public HttpResult(HttpResponseMessage resp)
 				{
 					StatusCode = (int)resp.StatusCode;

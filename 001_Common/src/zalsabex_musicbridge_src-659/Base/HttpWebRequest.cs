@@ -164,10 +164,10 @@ namespace Base
 				HttpWebResponse _resp;
 				Stream _stream;
 				public int StatusCode { get; private set; }
-				public Uri ResponseUri { get { return _resp.ResponseUri; } }
-				public System.Net.WebHeaderCollection Headers { get { return _resp.Headers; } }
-				public long ContentLength { get { return _resp.ContentLength; } }
-				public string ContentType { get { return _resp.ContentType; } }
+				public Uri ResponseUri { get { return _resp?.ResponseUri; } }
+				public System.Net.WebHeaderCollection Headers { get { return _resp?.Headers; } }
+				public long ContentLength { get { return _resp?.ContentLength ?? 0; } }
+				public string ContentType { get { return _resp?.ContentType; } }
 				public HttpResult(HttpWebResponse resp)
 				{
 					StatusCode = (int)resp.StatusCode;
