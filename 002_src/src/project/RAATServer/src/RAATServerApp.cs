@@ -298,9 +298,11 @@ namespace Eldelin
 			{
 				// Note: the "unique_id" is stored as a setting so it survives restarts.
 				EldelinRegistry unique_id_r = new EldelinSettings("unique_id");
+				bool store_unique_id = true;
 				if (unique_id_r.Exists) {
 					try {
 						unique_id = Guid.Parse(unique_id_r.String);
+						store_unique_id = false;
 					} catch {
 						unique_id = Guid.NewGuid();
 					}
@@ -308,7 +310,7 @@ namespace Eldelin
 					unique_id = Guid.NewGuid();
 				}
 				
-				if (unique_id_r.Exists == false) {
+				if (store_unique_id) {
 					try {
 						unique_id_r.String = unique_id.ToString();
 					} catch {
