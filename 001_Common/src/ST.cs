@@ -21,7 +21,7 @@ public static class ST {
             _enabled = value;
             _timer?.Dispose();
             if (_enabled) {
-                _timer = new Timer((foo) => {
+                _timer = new Timer((state) => {
                     var header = true;
                     foreach (var x in _sws.OrderByDescending(x => x.Value.ElapsedMilliseconds).ToList()) {
                         if (header) {

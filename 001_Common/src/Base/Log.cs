@@ -24,8 +24,8 @@ namespace Base {
     }
 
     private static ILogWriter _CreateLogWriter() {
-      var var = Environment.GetEnvironmentVariable("NO_COLOR") ?? "";
-      if (var != "") {
+      var no_color = Environment.GetEnvironmentVariable("NO_COLOR") ?? "";
+      if (no_color != "") {
         return new ConsoleLogWriter();
       } else {
         return new ColorConsoleLogWriter();
