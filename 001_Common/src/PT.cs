@@ -29,8 +29,7 @@ public static class PT {
             __sb = new StringBuilder("\n");
         }
         if (__threadid == null) {
-            var i = Thread.CurrentThread.ManagedThreadId;
-            var s = i.ToString();
+            var s = Thread.CurrentThread.ManagedThreadId.ToString();
             __threadid = s + new string(' ', 5 - s.Length);
         }
         if (__timers == null) {

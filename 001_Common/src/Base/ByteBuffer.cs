@@ -88,7 +88,7 @@ namespace Base {
       }
     }
 
-    public new Byte[] Data { get; set; }
+    public    Byte[] Data { get; set; }
     public    int    Length { get; set; }
 
     private int _refcnt = 1; // note: starts at 1!

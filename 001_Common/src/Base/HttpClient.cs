@@ -434,8 +434,7 @@ namespace Base
 
 							timeout_cts.Token.ThrowIfCancellationRequested();
 
-							IHttpResult result;
-							result = new HttpResult(await client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, timeout_cts.Token));
+							IHttpResult result = new HttpResult(await client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, timeout_cts.Token));
 							timer.Stop();
 							if (p.Trace)
 							{
@@ -546,7 +545,7 @@ namespace Base
 					// The HttpClient is expensive to create. Don't do this unless the user
 					// explicitly asked to use a cookie jar, which we need to bake into each HttpClient per
 					// connection.
-					if (client != null & dispose_required)
+					if (client != null && dispose_required)
 						client.Dispose();
 				}
 			}

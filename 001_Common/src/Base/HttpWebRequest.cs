@@ -181,7 +181,6 @@ namespace Base
 					_resp = null;
 					_stream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(content));
 				}
-				object _stream_lock = new object();
 				public Stream GetStream()
 				{
 					if (_resp != null)

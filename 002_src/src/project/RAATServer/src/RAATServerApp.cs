@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -331,7 +330,7 @@ namespace Eldelin
             string machine_name = Utils.MachineName + Utils.AppNameModifier;
             string os_version = Utils.OSVersion;
             string vendor = Utils.Vendor;
-            string model = (Utils.Model);
+            string model = Utils.Model;
             string service_id = (EldelinCommandLine.Get("serviceid") ?? RAATServer.ServiceId.ToString()).Trim();
             Debug.WriteInfo("[RAATServer] creating RAAT__manager");
             Debug.WriteInfo("[RAATServer]     appdata_dir  = {0}", Utils.GetLocalApplicationDataDirectory());
@@ -366,9 +365,9 @@ namespace Eldelin
 					if (key == null) return;
 					switch (key)
 					{
-						case "raat_version": ((Dictionary<object, object>)protocolprops)["raatVersion"] = val; break;
-						case "protocol_version": ((Dictionary<object, object>)protocolprops)["protocolVersion"] = Int32.Parse(val); break;
-						case "config_version": ((Dictionary<object, object>)protocolprops)["configVersion"] = Int32.Parse(val); break;
+						case "raat_version": protocolprops["raatVersion"] = val; break;
+						case "protocol_version": protocolprops["protocolVersion"] = Int32.Parse(val); break;
+						case "config_version": protocolprops["configVersion"] = Int32.Parse(val); break;
 						case "tcp_port": tcp_port = Int32.Parse(val); break;
 					}
 				});
